@@ -73,7 +73,7 @@ namespace MaterialExplorerView
 			pDADMgr->mSourceExplorer = explorer == null ? IntPtr.Zero : explorer.Handle;
 		}
 
-		// Ends the drag under way, dropping its material on hTarget; a null target means it was aborted
+		// Ends the drag: drops its material on hTarget, or nothing when null (aborted)
 		private static unsafe void EndDADOperation(MaterialExplorerDADMgr* pDADMgr, HWND__* hTarget)
 		{
 			if (hTarget != null && pDADMgr->mSourceExplorer != IntPtr.Zero)

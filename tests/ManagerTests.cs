@@ -93,7 +93,7 @@ public unsafe class ManagerTests : IDisposable
 	{
 		MaterialExplorerDialog dialog = Dialog;
 		Assert.True(mManager.IsMaterialExplorerVisible() && !mManager.IsMaterialExplorerInViewport());
-		TreeView tree = Tree(dialog.ExplorerControl);
+		TreeView tree = (TreeView)dialog.ExplorerControl.Controls[0];
 		AppSDK.SceneMaterials.Add("Chrome");
 		dialog.Hide();
 		mManager.RefreshUI();
@@ -120,7 +120,7 @@ public unsafe class ManagerTests : IDisposable
 	[Fact]
 	public void DragInTheBottomRowsScrollsUntilTheButtonIsUp()
 	{
-		TreeView tree = Tree(Dialog.ExplorerControl);
+		TreeView tree = (TreeView)Dialog.ExplorerControl.Controls[0];
 		Drag(tree, tree.PointToScreen(new Point(50, tree.ClientSize.Height - 5)), false, 1000);
 		int top = tree.TopNode.Index;
 		Pump(500);
@@ -137,15 +137,13 @@ public unsafe class ManagerTests : IDisposable
 		Assert.True(dialog.IsDisposed);
 	}
 
-	private static TreeView Tree(Control explorer) => (TreeView)explorer.Controls[0];
-
 	private bool Layout(string file, bool save)
 	{
 		MaxSDK.Util.Path path = new MaxSDK.Util.Path(file);
 		return save ? mManager.SaveMaterialExplorer(&path) : mManager.LoadMaterialExplorer(&path);
 	}
 
-	// Drags the first node with the X test extension (Escape is key code 9) and holds it at the end
+	// Drags the first node with X's test extension (Escape: key code 9), holding it at the end
 	private static void Drag(Control explorer, Point to, bool escape, int hold = 0)
 	{
 		MoveTo(explorer.PointToScreen(new Point(20, 8)));

@@ -1,4 +1,4 @@
-// Stand-in for the host's ExplorerFramework (explorers: tree lists raising node drag events) and ExplorerManagement (layout files) assemblies.
+// Stand-in for the host's ExplorerFramework (tree lists raising node drag events) and ExplorerManagement (layout files) assemblies.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -35,12 +35,14 @@ namespace ExplorerFramework
 		internal TreeView mTree;
 		public Traversal Traversal { get; internal set; }
 
-		// Rebuilds the tree list under the given root
+		// Rebuilds the tree list under the given root, keeping the selected material
 		public void HandleNodePropertyChanged(object node, EventArgs e)
 		{
+			string selected = mTree.SelectedNode?.Text;
 			mTree.Nodes.Clear();
 			foreach (string material in (IEnumerable<string>)node)
 				mTree.Nodes.Add(material);
+			mTree.SelectedNode = mTree.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == selected);
 		}
 	}
 
@@ -89,7 +91,7 @@ namespace ExplorerFramework
 
 		internal void Rebuild() => DataFacade.HandleNodePropertyChanged(DataFacade.Traversal.CurrentRootNode, EventArgs.Empty);
 
-		// Past the drag size from the pressed node a drag starts; each move and the release then ask to go on
+		// A drag starts past the drag size; each move and the release ask to go on
 		private void TrackDrag(bool buttonDown)
 		{
 			if (mDownPoint == null)

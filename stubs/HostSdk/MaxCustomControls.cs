@@ -66,7 +66,7 @@ namespace MaxCustomControls.MaterialExplorerControls
 			mSplitter.SplitterDistance = layout.SplitterDistance;
 		}
 
-		// Inside a viewport the dialog is not top-level: a click in it (WM_PARENTNOTIFY of WM_LBUTTONDOWN) is its activation
+		// Not top-level inside a viewport, the dialog is activated by a click in it (WM_PARENTNOTIFY of WM_LBUTTONDOWN)
 		protected override void WndProc(ref Message m)
 		{
 			base.WndProc(ref m);

@@ -49,7 +49,7 @@ namespace ManagedServices
 			ViewportActivated?.Invoke(ActiveViewport);
 		}
 
-		// The host's drop target: takes a material dropped on one of its windows
+		// The host's drop target for its windows
 		public static void DropMaterial(IntPtr hWnd, string material) => MaterialDropped?.Invoke(hWnd, material);
 	}
 }
