@@ -217,7 +217,7 @@ namespace MaterialExplorerView
 			mMaterialExplorerState = explorerState;
 			if (IsMaterialExplorerValid())
 			{
-				// Since there's an Material Explorer control, set its customization state
+				// Since there's a Material Explorer control, set its customization state
 				mMaterialExplorerDialog.LoadState(explorerState);
 			}
 			else
@@ -287,7 +287,7 @@ namespace MaterialExplorerView
 			}
 		}
 
-		// Handle the dialog activaction event
+		// Handle the dialog activation event
 		private void HandleDialogActivated(object sender, EventArgs args)
 		{
 			if (sender != null)
@@ -347,7 +347,7 @@ namespace MaterialExplorerView
 			SetDADSourceExplorer(mpMaterialExplorerDADMgr, null);
 		}
 
-		// Handle dragging the mouse outside its passive collections
+		// Auto-scroll the tree lists while nodes are being dragged
 		private void HandleAutoScrollTimerTick(object sender, EventArgs e)
 		{
 			// Check if we're still dragging the mouse with the left button
@@ -379,19 +379,19 @@ namespace MaterialExplorerView
 			// Get the mouse position relative to the explorer control's tree list
 			Point mousePos = Control.MousePosition;
 			ExplorerTreeListHitInfo hitInfo = explorer.CalcExplorerTreeListHitInfo(mousePos);
-			Size treeLIstSize = explorer.ExplorerTreeListSize;
+			Size treeListSize = explorer.ExplorerTreeListSize;
 
 			// Only scroll while the mouse is over the tree list
-			if (hitInfo.ExplorerTreeListPosition.X >= 0 && hitInfo.ExplorerTreeListPosition.X <= treeLIstSize.Width)
+			if (hitInfo.ExplorerTreeListPosition.X >= 0 && hitInfo.ExplorerTreeListPosition.X <= treeListSize.Width)
 			{
-				if (hitInfo.ExplorerTreeListPosition.Y >= 0 && hitInfo.ExplorerTreeListPosition.Y <= treeLIstSize.Height)
+				if (hitInfo.ExplorerTreeListPosition.Y >= 0 && hitInfo.ExplorerTreeListPosition.Y <= treeListSize.Height)
 				{
 					// Scroll the tree lists up & down depending on where the mouse is
 					if (hitInfo.ExplorerTreeListPosition.Y <= TREE_ITEM_HEIGHT)
 					{
 						explorer.ScrollTreeList(-1);
 					}
-					else if (hitInfo.ExplorerTreeListPosition.Y + TREE_ITEM_HEIGHT >= treeLIstSize.Height)
+					else if (hitInfo.ExplorerTreeListPosition.Y + TREE_ITEM_HEIGHT >= treeListSize.Height)
 					{
 						explorer.ScrollTreeList(+1);
 					}
