@@ -69,12 +69,10 @@ namespace MaterialExplorerView
 			// is built from the saved state.
 			mMaterialExplorerDialog = null;
 
-			MaterialExplorerDialog newMaterialExplorerDialog = BuildMaterialExplorer(mMaterialExplorerState);
-
-			mMaterialExplorerDialog = newMaterialExplorerDialog;
+			mMaterialExplorerDialog = BuildMaterialExplorer(mMaterialExplorerState);
 			// The state is captured right away so a later save still has something to write even
 			// if the dialog is never closed normally.
-			mMaterialExplorerState = newMaterialExplorerDialog.SaveState();
+			mMaterialExplorerState = mMaterialExplorerDialog.SaveState();
 
 			// Display it as a modeless dialog
 			mMaterialExplorerDialog.ShowModeless();
@@ -113,10 +111,8 @@ namespace MaterialExplorerView
 				// at a time.
 				CloseMaterialExplorer();
 
-				MaterialExplorerDialog newMaterialExplorerDialog = BuildMaterialExplorer(mMaterialExplorerState);
-
-				mMaterialExplorerDialog = newMaterialExplorerDialog;
-				SetMaterialExplorerInViewport(newMaterialExplorerDialog, hParent, X, Y, H, W);
+				mMaterialExplorerDialog = BuildMaterialExplorer(mMaterialExplorerState);
+				SetMaterialExplorerInViewport(mMaterialExplorerDialog, hParent, X, Y, H, W);
 				// The state is captured after the dialog has been placed in the viewport.
 				mMaterialExplorerState = mMaterialExplorerDialog.SaveState();
 			}
@@ -248,10 +244,9 @@ namespace MaterialExplorerView
 				Debug.Assert(traversal != null);
 
 				// Rebuild the tree list
-				EventArgs emptyEventArgs = EventArgs.Empty;
 				// Raising a property change on the root node makes the data facade rebuild the
 				// whole tree.
-				dataFacade.HandleNodePropertyChanged(traversal.CurrentRootNode, emptyEventArgs);
+				dataFacade.HandleNodePropertyChanged(traversal.CurrentRootNode, EventArgs.Empty);
 			}
 
 		}
@@ -370,15 +365,13 @@ namespace MaterialExplorerView
 		/// </summary>
 		static MaterialExplorerManager()
 		{
-			sInstance = null;
 			sInstance = new MaterialExplorerManager();
 		}
 
 		private void AutoScrollExplorerControl(ExplorerControl explorer)
 		{
 			// Get the mouse position relative to the explorer control's tree list
-			Point mousePos = Control.MousePosition;
-			ExplorerTreeListHitInfo hitInfo = explorer.CalcExplorerTreeListHitInfo(mousePos);
+			ExplorerTreeListHitInfo hitInfo = explorer.CalcExplorerTreeListHitInfo(Control.MousePosition);
 			Size treeListSize = explorer.ExplorerTreeListSize;
 
 			// Only scroll while the mouse is over the tree list
