@@ -392,7 +392,6 @@ namespace MaterialExplorerView
 			}
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool IsMaterialExplorerValid()
 		{
 			// A closed form stays referenced until the closed handler runs, so disposal is checked
