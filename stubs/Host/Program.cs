@@ -1,4 +1,4 @@
-// Stand-in for the host application: a window with a viewport; runs the Material Explorer's jobs from commands typed one a line.
+// Stand-in for the host application: a window with a viewport; runs the Material Explorer manager's calls from commands typed one a line.
 using System;
 using System.Drawing;
 using System.Threading;
